@@ -18,7 +18,7 @@ public partial class LockWindow : Window
     /// keypad and keyboard handling; the others are blank covers. Digits past MaxPinLength are
     /// ignored.
     /// </summary>
-    private const int MaxPinLength = 12;
+    internal const int MaxPinLength = 12;
 
     private readonly MonitorInfo _monitor;
     private readonly bool _showPad;

@@ -8,9 +8,8 @@ namespace ScreenLock.Views;
 /// </summary>
 public partial class SetPinDialog : Window
 {
-    // The lock window takes at most 12 digits and shows at least four dots.
+    // The lock window shows at least four dots and takes at most LockWindow.MaxPinLength digits.
     private const int MinPinLength = 4;
-    private const int MaxPinLength = 12;
 
     public string? PinHash { get; private set; }
     public string? PinSalt { get; private set; }
@@ -25,9 +24,9 @@ public partial class SetPinDialog : Window
     private void OnOk(object sender, RoutedEventArgs e)
     {
         var pin = PinBox.Password;
-        if (pin.Length < MinPinLength || pin.Length > MaxPinLength || !pin.All(char.IsAsciiDigit))
+        if (pin.Length < MinPinLength || pin.Length > LockWindow.MaxPinLength || !pin.All(char.IsAsciiDigit))
         {
-            ErrorText.Text = $"The PIN must be {MinPinLength} to {MaxPinLength} digits.";
+            ErrorText.Text = $"The PIN must be {MinPinLength} to {LockWindow.MaxPinLength} digits.";
             return;
         }
         if (pin != RepeatBox.Password)
