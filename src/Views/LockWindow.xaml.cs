@@ -20,6 +20,11 @@ public partial class LockWindow : Window
     /// </summary>
     internal const int MaxPinLength = 12;
 
+    /// <summary>
+    /// Only this many of the latest Shift+letters are kept for the master code.
+    /// </summary>
+    internal const int MaxMasterCodeLength = 16;
+
     private readonly MonitorInfo _monitor;
     private readonly bool _showPad;
     private readonly Func<string, bool> _tryUnlock;
@@ -139,8 +144,8 @@ public partial class LockWindow : Window
         if (e.Key >= Key.A && e.Key <= Key.Z && Keyboard.Modifiers.HasFlag(ModifierKeys.Shift))
         {
             _master += (char)('A' + (e.Key - Key.A));
-            if (_master.Length > 16)
-                _master = _master[^16..];
+            if (_master.Length > MaxMasterCodeLength)
+                _master = _master[^MaxMasterCodeLength..];
             _tryMasterUnlock(_master);
             e.Handled = true;
             return;

@@ -11,9 +11,6 @@ namespace ScreenLock.Views;
 /// </summary>
 public partial class SettingsWindow : Window
 {
-    // The lock window keeps only the last 16 Shift+letters.
-    private const int MaxMasterCodeLength = 16;
-
     private readonly AppSettings _settings;
     private string? _pinHash;
     private string? _pinSalt;
@@ -67,9 +64,9 @@ public partial class SettingsWindow : Window
             return;
         }
         var masterCode = MasterCodeBox.Text.Trim();
-        if (masterCode.Length > MaxMasterCodeLength || !masterCode.All(char.IsAsciiLetter))
+        if (masterCode.Length > LockWindow.MaxMasterCodeLength || !masterCode.All(char.IsAsciiLetter))
         {
-            ErrorText.Text = $"The master code may hold only letters, at most {MaxMasterCodeLength}.";
+            ErrorText.Text = $"The master code may hold only letters, at most {LockWindow.MaxMasterCodeLength}.";
             return;
         }
 
