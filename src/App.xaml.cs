@@ -102,8 +102,8 @@ public partial class App : Application
         // Packaged as a WPF resource; falls back to the stock icon.
         try
         {
-            var spi = GetResourceStream(new Uri("pack://application:,,,/Assets/app.ico"));
-            if (spi?.Stream is { } stream)
+            var resource = GetResourceStream(new Uri("pack://application:,,,/Assets/app.ico"));
+            if (resource?.Stream is { } stream)
             {
                 using (stream)
                     return new Icon(stream);

@@ -95,14 +95,14 @@ internal static class ScreenshotRunner
             GetWindowRect(hwnd, out r);
         }
 
-        var wi = r.Right - r.Left;
-        var h = r.Bottom - r.Top;
+        var width = r.Right - r.Left;
+        var height = r.Bottom - r.Top;
         // A zero or negative size cannot make a bitmap, so no file is written.
-        if (wi <= 0 || h <= 0) return;
+        if (width <= 0 || height <= 0) return;
 
-        using var bmp = new System.Drawing.Bitmap(wi, h, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+        using var bmp = new System.Drawing.Bitmap(width, height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
         using (var g = System.Drawing.Graphics.FromImage(bmp))
-            g.CopyFromScreen(r.Left, r.Top, 0, 0, new System.Drawing.Size(wi, h));
+            g.CopyFromScreen(r.Left, r.Top, 0, 0, new System.Drawing.Size(width, height));
         bmp.Save(path, System.Drawing.Imaging.ImageFormat.Png);
     }
 
